@@ -150,6 +150,10 @@ namespace Ixnenex.Plugin
         public string SimGridChampionships { get; set; } = "";
         public string SimGridGameFilter { get; set; } = "";
         public string SimGridDriverId { get; set; } = "";
+        public bool GermanHints { get; set; }
+        // Not in the settings window: when set (e.g. "http://127.0.0.1:8870"), it replaces the
+        // scheme and host of the LFM, RaceRoom and SimGrid addresses.
+        public string PlatformBaseUrl { get; set; } = "";
 
         public string IdleBackgroundPath { get; set; } = "";
 
@@ -198,6 +202,10 @@ namespace Ixnenex.Plugin
         /// </summary>
         public bool[] ModuleActive { get; set; } = new bool[] { true, true, true, true, true, true, true };
         public Dictionary<string, bool[]> GameModuleActive { get; set; } = new Dictionary<string, bool[]>();
+
+        // Per-slot module flags: one ModuleActive-style array for each of the 3 slots.
+        public bool[][] SlotModuleActive { get; set; }
+        public Dictionary<string, bool[][]> GameSlotModuleActive { get; set; } = new Dictionary<string, bool[][]>();
 
         // Quick View modules; -1 means "none" (unfilled slot).
         public int QuickViewModule1 { get; set; } = -1;

@@ -4,7 +4,7 @@ using System.Globalization;
 using GameReaderCommon;
 using SimHub.Plugins;
 using Newtonsoft.Json.Linq;
-using SimHub.Logging;
+using static SimHub.Logging;
 
 namespace Ixnenex.Plugin.Modules
 {

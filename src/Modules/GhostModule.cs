@@ -6,7 +6,7 @@ using System.Threading;
 using GameReaderCommon;
 using SimHub.Plugins;
 using Newtonsoft.Json.Linq;
-using SimHub.Logging;
+using static SimHub.Logging;
 
 namespace Ixnenex.Plugin.Modules
 {

@@ -3,9 +3,8 @@ namespace Ixnenex.Plugin.Modules
     using System;
     using System.Collections.Generic;
     using GameReaderCommon;
-    using Ixnenex.Plugin.Settings;
     using SimHub.Plugins;
-    using SimHub.Logging;
+    using static SimHub.Logging;
 
     // Slot manager: 3 slot yang masing-masing isinya bisa di-cycle. Index slot
     // di-expose lewat delegate property (Modules.SlotN.Index) biar layer tinggal baca.
