@@ -31,7 +31,9 @@ namespace IxnenexPlugin.Tests
                 SimGridDriverId = "https://www.thesimgrid.com/drivers/42-marcus", SimGridChampionships = "26058",
                 SimGridCalendarUrl = server.Base + "/feed.ics",
             });
-            Assert.True(sim.TickUntil(() => (string)sim["Rating.SimGrid.GridRating"] != ""));
+            // The calendar feed is the last source fetched.
+            Assert.True(sim.TickUntil(() => System.Array.IndexOf(server.Seen, "/feed.ics") >= 0));
+            Thread.Sleep(300);
             Assert.Equal("1734", sim["Rating.Lfm.Elo"]);
             Assert.Equal("Marcus Martinez", sim["Rating.Lfm.Name"]);
             Assert.Equal("2.45", sim["Rating.Lfm.SafetyRating"]);
@@ -65,7 +67,7 @@ namespace IxnenexPlugin.Tests
             Assert.Equal("", sim["Rating.Lfm.Elo"]);
             Assert.Equal("", sim["Rating.SimGrid.GridRating"]);
             Assert.Equal("", sim["NextRace.Name"]);
-            Assert.Equal(new[] { "/multiplayer-rating/ratings.json" }, server.Requests);
+            Assert.Equal(new[] { "/multiplayer-rating/ratings.json" }, server.Seen);
 
             using var down = new Sim(new { PlatformBaseUrl = "http://127.0.0.1:" + TestServer.FreePort(), LfmUserId = "777", R3eUserId = "5", SimGridDriverId = "42" });
             down.Tick();

@@ -98,6 +98,8 @@ namespace IxnenexPlugin.Tests
 
         public string Base => "http://127.0.0.1:" + Port;
 
+        public string[] Seen { get { lock (Requests) return Requests.ToArray(); } }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
