@@ -45,9 +45,9 @@ namespace Ixnenex.Plugin.Modules
         {
             if (!data.GameRunning || data.NewData == null)
             {
-                // Checks only the first cell as a cheap test that anything was filled, so the
-                // arrays are not rewritten on every idle tick.
-                if (cells[0][0][0] != "") ClearAll();
+                // Every row is blanked: the first cell alone is empty while leading with a rival
+                // behind, so it is no test that nothing is shown.
+                ClearAll();
                 return;
             }
             if (DateTime.UtcNow < nextCalcUtc) return;

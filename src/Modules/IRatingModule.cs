@@ -35,11 +35,11 @@ namespace Ixnenex.Plugin.Modules
 
         public void DataUpdate(ref GameData data)
         {
-            // Any non-iRacing frame blanks all five strings; checking only own is enough because
-            // all five are cleared together.
+            // Any non-iRacing frame blanks all five strings; own alone can be blank while SoF and
+            // incidents are shown (an unrated player), so all five are cleared every time.
             if (data.GameName != "IRacing" || !data.GameRunning || data.NewData == null)
             {
-                if (own != "") { own = lic = sof = delta = inc = ""; }
+                own = lic = sof = delta = inc = "";
                 return;
             }
 
