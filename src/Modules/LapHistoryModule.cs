@@ -122,6 +122,9 @@ namespace Ixnenex.Plugin.Modules
             plugin.AddAction("ResetLapHistory", (a, b) =>
             {
                 Reset();
+                // The next update starts over as on a session change, so the lap in progress is
+                // neither taken as a boundary nor averaged from the ticks left.
+                sessionKey = "";
                 Logging.Current.Info("IXNENEX LapHistory: reset via action");
             });
 

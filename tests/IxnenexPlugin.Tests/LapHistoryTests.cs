@@ -53,7 +53,9 @@ namespace IxnenexPlugin.Tests
             Assert.Equal("80", sim["Tyres.AvgFL"]);
 
             sim.Action("ResetLapHistory");
+            sim.Tick();
             Assert.Equal(0, sim["LapHistory.Count"]);
+            Assert.Equal("", sim["Tyres.AvgFL"]);
             Assert.Equal("", sim["LapHistory.01.Time"]);
             Assert.Equal("--", sim["Sectors.BestS1"]);
         }
