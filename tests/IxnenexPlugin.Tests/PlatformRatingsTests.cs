@@ -17,6 +17,9 @@ namespace IxnenexPlugin.Tests
                 + "{\"UserId\":5,\"Username\":\"mm\",\"Fullname\":\"Marcus M\",\"Rating\":1623.6,\"Reputation\":77.25,\"RacesCompleted\":120}]",
             ["/drivers/42-marcus"] = "<html><body><div class=\"stat\"><span>Grid Rating</span> <b>1834</b></div></body></html>",
             ["/championships/26058"] = "<script type=\"application/ld+json\">{\"@type\":\"SportsEvent\",\"name\":\"Old Cup\",\"startDate\":\"2020-01-01T19:00:00Z\"}</script>",
+            ["/races"] = "<script type=\"application/ld+json\">[{\"@type\":\"SportsEvent\",\"name\":\"AC EVO League\",\"startDate\":\"" + Utc(feedStart.AddHours(-2))
+                + "\",\"organizer\":{\"name\":\"Other\"}},{\"@type\":\"SportsEvent\",\"name\":\"AC EVO Daily Race\",\"startDate\":\"" + Utc(feedStart.AddHours(-1))
+                + "\",\"organizer\":{\"name\":\"ACEVO\",\"url\":\"https://www.thesimgrid.com/hosts/assettocorsa\"}}]</script>",
             ["/feed.ics"] = "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:AC EVO Daily\r\nDTSTART:" + feedStart.ToString("yyyyMMdd'T'HHmmss'Z'") + "\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n",
         };
 
@@ -29,7 +32,7 @@ namespace IxnenexPlugin.Tests
             {
                 PlatformBaseUrl = server.Base, LfmUserId = "777", R3eUserId = "5",
                 SimGridDriverId = "https://www.thesimgrid.com/drivers/42-marcus", SimGridChampionships = "26058",
-                SimGridCalendarUrl = server.Base + "/feed.ics",
+                SimGridCalendarUrl = server.Base + "/feed.ics", SimGridGameFilter = "AC Evo @ assettocorsa",
             });
             // The calendar feed is the last source fetched.
             Assert.True(sim.TickUntil(() => System.Array.IndexOf(server.Seen, "/feed.ics") >= 0));
@@ -40,10 +43,11 @@ namespace IxnenexPlugin.Tests
             Assert.Equal("1624", sim["Rating.R3e.Rating"]);
             Assert.Equal("77.3", sim["Rating.R3e.Reputation"]);
             Assert.Equal("1834", sim["Rating.SimGrid.GridRating"]);
-            // The calendar feed's start (3 h) is earlier than LFM's (26 h); a past start never wins.
-            Assert.Equal("AC EVO Daily", sim["NextRace.Name"]);
+            // Earliest wins: the host's calendar race (2 h; the other host's at 1 h is filtered out)
+            // before the calendar feed (3 h) and LFM (26 h); a past start never wins.
+            Assert.Equal("AC EVO Daily Race", sim["NextRace.Name"]);
             Assert.Equal("SimGrid", sim["NextRace.Source"]);
-            Assert.StartsWith("02:59:", (string)sim["NextRace.StartsIn"]);
+            Assert.StartsWith("01:59:", (string)sim["NextRace.StartsIn"]);
 
             server.Files["/feed.ics"] = "";
             using var later = new Sim(new { PlatformBaseUrl = server.Base, LfmUserId = "777", SimGridCalendarUrl = server.Base + "/feed.ics" });
