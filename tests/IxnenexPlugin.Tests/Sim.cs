@@ -78,7 +78,7 @@ namespace IxnenexPlugin.Tests
         public void Dispose() => End();
     }
 
-    /// <summary>An HTTP server on 127.0.0.1 answering GETs from a path → body map; "/events" is streamed as SSE.</summary>
+    /// <summary>An HTTP server on 127.0.0.1 and localhost answering GETs from a path → body map; "/events" is streamed as SSE.</summary>
     internal sealed class TestServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
@@ -91,7 +91,7 @@ namespace IxnenexPlugin.Tests
             Files = files;
             Port = port != 0 ? port : FreePort();
             listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            if (port == 6397) listener.Prefixes.Add("http://localhost:" + Port + "/");
+            listener.Prefixes.Add("http://localhost:" + Port + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
