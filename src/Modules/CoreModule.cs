@@ -58,7 +58,7 @@ namespace Ixnenex.Plugin.Modules
         // ERS action tiles by express presence paths only. The value paths (m_ersStoreEnergy,
         // m_ersDeployMode, KersCharge, ...) are filled, telemetry-kept defaults in the game's packet and must
         // never be presence signals.
-        private static readonly string[] ErsPresencePaths = { "DataCorePlugin.GameRawData.Telemetry.dcMGUKDeployMode", "DataCorePlugin.GameRawData.PlayerCarStatusData.m_ersDeployMode" };
+        private static readonly string[] ErsPresencePaths = { "DataCorePlugin.GameRawData.Telemetry.dcMGUKDeployMode" };
         /// <summary>
         /// Holds the last tile layout applied or stored, in slot order 1..5. DataUpdate compares
         /// the settings against it to detect driver changes.
@@ -219,8 +219,8 @@ namespace Ixnenex.Plugin.Modules
                 var key = game + "|" + car;
                 // When the same game|car comes back after lastCar was cleared (menu, game paused,
                 // memory toggled), nothing is reapplied and no probe restarts. Only the snapshot
-                // is refreshed.
-                if (key != lastAppliedKey)
+                // is refreshed, unless the tiles were changed in the garage meanwhile.
+                if (key != lastAppliedKey || uiTilesChangedNoCar)
                 {
                     lastAppliedKey = key;
                     probeKey = null;

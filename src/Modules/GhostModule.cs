@@ -127,6 +127,7 @@ namespace Ixnenex.Plugin.Modules
                 }
                 catch { }
                 ClearGhost(); // solange der Strom fehlt gilt keine festgehaltene Live-Anzeige weiter
+                lSpd = ""; lGear = ""; lThr = ""; lBrk = ""; lStr = "";
                 // The wait is split into 100 ms steps so End stops the thread within about 0.1 s.
                 for (int i = 0; i < 30 && !stop; i++) Thread.Sleep(100); // 3 s bis zum naechsten Versuch
             }
@@ -150,7 +151,7 @@ namespace Ixnenex.Plugin.Modules
                     SimHub.Logging.Current.Info("IXNENEX Ghost: reflaps geladen (" + (refLaps?.Count ?? 0) + " Referenzen)");
                 }
             }
-            catch { refLaps = null; }
+            catch { refLaps = null; refMtime = DateTime.MinValue; }
             try
             {
                 string fp = Path.Combine(AppDir, "layout.json");
@@ -161,7 +162,7 @@ namespace Ixnenex.Plugin.Modules
                     telemRef = JObject.Parse(File.ReadAllText(fp)).SelectToken("settings.telemRef")?.ToString() ?? "own";
                 }
             }
-            catch { telemRef = "own"; }
+            catch { telemRef = "own"; layMtime = DateTime.MinValue; }
         }
 
         // Schluessel: mapKey, sonst "t" + trackId, sonst Streckenname; dazu das Auto.

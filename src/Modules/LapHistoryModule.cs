@@ -391,7 +391,8 @@ namespace Ixnenex.Plugin.Modules
         {
             if (s <= 0) return "--";
             if (s < 60) return s.ToString("0.0", CultureInfo.InvariantCulture);
-            var ts = TimeSpan.FromSeconds(s);
+            // Rounded to tenths first, so 119.97 s carries into the minutes as "2:00.0".
+            var ts = TimeSpan.FromSeconds(Math.Round(s, 1, MidpointRounding.AwayFromZero));
             // Example: 75.25 s formats as "1:15.3"; shorter sectors show plain seconds such as
             // "32.1".
             return $"{(int)ts.TotalMinutes}:{ts.Seconds + ts.Milliseconds / 1000.0:00.0}";

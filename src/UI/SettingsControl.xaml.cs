@@ -136,6 +136,8 @@ namespace Ixnenex.Plugin.UI
                 string running = this.plugin?.CurrentGameName;
                 if (!string.IsNullOrEmpty(running) && running != selectedSimKey)
                 {
+                    // The list gains a sim missing from KnownSims before it is selected.
+                    Notify(nameof(SimNames));
                     selectedSimKey = running;
                     SimSelectionChanged();
                 }
@@ -1031,8 +1033,15 @@ namespace Ixnenex.Plugin.UI
             };
             if (dlg.ShowDialog() == true)
             {
-                File.WriteAllText(dlg.FileName,
-                    JsonConvert.SerializeObject(plugin.Settings, Formatting.Indented));
+                try
+                {
+                    File.WriteAllText(dlg.FileName,
+                        JsonConvert.SerializeObject(plugin.Settings, Formatting.Indented));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Export failed: " + ex.Message, "IXNENEX Plugin");
+                }
             }
         }
 

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Ixnenex.Plugin.Modules;
 using Xunit;
 
 namespace IxnenexPlugin.Tests
@@ -74,6 +77,19 @@ namespace IxnenexPlugin.Tests
             Drive(sim, "Porsche 963");
             Assert.Equal(13, sim["Setup.Tile1.Index"]);
 
+            // A change in the settings window with no car loaded is stored for the car that loads
+            // next, even the same one, and is not stamped onto the car after it.
+            sim.Data.GameRunning = false;
+            sim.Tick();
+            sim.Settings.SetupTile2Index = 9;
+            var modules = (object[])typeof(Ixnenex.Plugin.IxnenexPlugin).GetField("modules", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sim.Plugin);
+            typeof(CoreModule).GetMethod("UiTilesChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(modules.OfType<CoreModule>().Single(), null);
+            sim.Data.GameRunning = true;
+            Drive(sim, "Porsche 963");
+            Assert.Equal(new[] { 13, 9, 2, 3, 4 }, sim.Saved.CarTileMemory["IRacing|Porsche 963"]);
+            Drive(sim, "Dallara P217");
+            Assert.Equal(new object[] { 5, 1, 2, 3, 4 }, Tiles(sim));
+
             sim.Data.GameName = "LMU";
             Drive(sim, "Ferrari 499P");
             Assert.Equal(new object[] { 7, 8, 9, 10, 11 }, Tiles(sim));
@@ -135,6 +151,8 @@ namespace IxnenexPlugin.Tests
 
             sim.Prop("DataCorePlugin.GameRawData.Telemetry.dcMGUKDeployMode", null);
             sim.Data.GameName = "F12025";
+            // The F1 status packet always carries the deploy mode, so it says nothing of the car.
+            sim.Prop("DataCorePlugin.GameRawData.PlayerCarStatusData.m_ersDeployMode", 0);
             sim.Prop("DataCorePlugin.GameRawData.PacketSessionData.m_formula", 13);
             Drive(sim, "Red Bull", 30);
             Assert.Equal(true, sim["Car.Ot26"]);

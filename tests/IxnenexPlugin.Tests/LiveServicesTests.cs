@@ -42,6 +42,11 @@ namespace IxnenexPlugin.Tests
             Assert.Equal("", sim["Ghost.Src"]);
             Assert.Equal("", sim["Ghost.Delta"]);
             Assert.Equal(0.0, sim["Ghost.WS0"]);
+            Assert.Equal("210", sim["Ghost.LiveSpd"]);
+
+            // Once the stream is gone, no live value stays on screen.
+            server.Dispose();
+            Assert.True(sim.TickUntil(() => (string)sim["Ghost.LiveSpd"] == "" && (string)sim["Ghost.LiveGear"] == ""));
         }
     }
 
