@@ -470,7 +470,7 @@ namespace Ixnenex.Plugin.UI
         private List<SimModuleToggle> BuildSimModuleToggles()
         {
             var list = new List<SimModuleToggle>();
-            for (int i = 0; i < 23; i++)
+            for (int i = 0; i < ModuleSlotsModule.AvailableModules; i++)
                 list.Add(new SimModuleToggle(this, i));
             return list;
         }
@@ -642,7 +642,7 @@ namespace Ixnenex.Plugin.UI
                    : s?.QuickViewModule3 ?? 5)
                 : q[i];
             // Stored values below -1 or above 22 show as off.
-            if (idx < -1 || idx >= 23) idx = -1;
+            if (idx < -1 || idx >= ModuleSlotsModule.AvailableModules) idx = -1;
             return idx + 1;
         }
 
@@ -992,9 +992,9 @@ namespace Ixnenex.Plugin.UI
             get
             {
                 // Item 0 is off and item n is module n-1, matching stored value + 1.
-                var c = new string[1 + 23];
+                var c = new string[1 + ModuleSlotsModule.AvailableModules];
                 c[0] = "(off)";
-                for (int i = 0; i < 23; i++)
+                for (int i = 0; i < ModuleSlotsModule.AvailableModules; i++)
                     c[i + 1] = ModuleSlotsModule.ModuleNames[i];
                 return c;
             }
@@ -1090,7 +1090,7 @@ namespace Ixnenex.Plugin.UI
         public string VersionText => "IXNENEX Plugin 0.47.0";
 
         public string ContractText
-            => "Property contract version 1 (prefix IxnenexPlugin.*)";
+            => $"Property contract version {IxnenexPlugin.ContractVersion} (prefix IxnenexPlugin.*)";
 
         // ---- driver settings ----
 
@@ -1358,20 +1358,20 @@ namespace Ixnenex.Plugin.UI
         {
             get => ModuleNames[Clamp(plugin?.Settings.Slot1Index ?? 0)];
             // Unlike the round fields, an unknown name stores -1 here. The getter's Clamp shows it
-            // as module 0. The name passed to Changed must match the property.
-            set { plugin.Settings.Slot1Index = Array.IndexOf(ModuleNames, value); Changed("Slot1Module"); }
+            // as module 0.
+            set { plugin.Settings.Slot1Index = Array.IndexOf(ModuleNames, value); Changed(nameof(Slot1Module)); }
         }
 
         public string Slot2Module
         {
             get => ModuleNames[Clamp(plugin?.Settings.Slot2Index ?? 1)];
-            set { plugin.Settings.Slot2Index = Array.IndexOf(ModuleNames, value); Changed("Slot2Module"); }
+            set { plugin.Settings.Slot2Index = Array.IndexOf(ModuleNames, value); Changed(nameof(Slot2Module)); }
         }
 
         public string Slot3Module
         {
             get => ModuleNames[Clamp(plugin?.Settings.Slot3Index ?? 2)];
-            set { plugin.Settings.Slot3Index = Array.IndexOf(ModuleNames, value); Changed("Slot3Module"); }
+            set { plugin.Settings.Slot3Index = Array.IndexOf(ModuleNames, value); Changed(nameof(Slot3Module)); }
         }
 
         public string[] RallyModuleNames => ModuleSlotsModule.RallyModuleNames;
@@ -1379,13 +1379,13 @@ namespace Ixnenex.Plugin.UI
         public string RallySlot1Module
         {
             get => RallyModuleNames[ClampRally(plugin?.Settings.RallySlot1Index ?? 0)];
-            set { plugin.Settings.RallySlot1Index = Array.IndexOf(RallyModuleNames, value); Changed("RallySlot1Module"); }
+            set { plugin.Settings.RallySlot1Index = Array.IndexOf(RallyModuleNames, value); Changed(nameof(RallySlot1Module)); }
         }
 
         public string RallySlot2Module
         {
             get => RallyModuleNames[ClampRally(plugin?.Settings.RallySlot2Index ?? 1)];
-            set { plugin.Settings.RallySlot2Index = Array.IndexOf(RallyModuleNames, value); Changed("RallySlot2Module"); }
+            set { plugin.Settings.RallySlot2Index = Array.IndexOf(RallyModuleNames, value); Changed(nameof(RallySlot2Module)); }
         }
 
         private static int ClampRally(int i) =>
@@ -1452,11 +1452,10 @@ namespace Ixnenex.Plugin.UI
         }
 
         /// <summary>
-        /// 23 is the module count, repeated in BuildSimModuleToggles, QuickViewChoices and
-        /// GetSimQuick. ModuleNames must hold at least 23 entries for these indexes to be valid.
+        /// ModuleNames must hold at least AvailableModules entries for these indexes to be valid.
         /// </summary>
         private static int Clamp(int i)
-            => i >= 0 && i < 23 ? i : 0;
+            => i >= 0 && i < ModuleSlotsModule.AvailableModules ? i : 0;
 
         // ---- colour pickers (bound to the hex strings) ----
 
