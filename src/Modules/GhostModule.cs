@@ -36,8 +36,8 @@ namespace Ixnenex.Plugin.Modules
         /// windows line up.
         /// </summary>
         public const int LIVE_N = 12;    // eigenes Fenster: 4.5 % zurueck bis zur aktuellen Position
-        private double[] winSpd = new double[38], winThr = new double[38], winBrk = new double[38];
-        private double[] livSpd = new double[12], livThr = new double[12], livBrk = new double[12];
+        private double[] winSpd = new double[WIN_N], winThr = new double[WIN_N], winBrk = new double[WIN_N];
+        private double[] livSpd = new double[LIVE_N], livThr = new double[LIVE_N], livBrk = new double[LIVE_N];
         private const double BACK = 0.045, AHEAD = 0.105;
         private JObject refLaps;                 // reflaps.json
         private DateTime refMtime = DateTime.MinValue;
@@ -56,37 +56,37 @@ namespace Ixnenex.Plugin.Modules
         public void Init(IxnenexPlugin plugin, PluginManager pluginManager)
         {
             this.plugin = plugin;
-            plugin.AttachDelegate("Ghost.On", new Func<bool>(() => ghostOn));
-            plugin.AttachDelegate("Ghost.Src", new Func<string>(() => src));
-            plugin.AttachDelegate("Ghost.RefLap", new Func<string>(() => refLap));
-            plugin.AttachDelegate("Ghost.Delta", new Func<string>(() => deltaTxt));
-            plugin.AttachDelegate("Ghost.DeltaMs", new Func<double>(() => deltaMs));
-            plugin.AttachDelegate("Ghost.Spd", new Func<string>(() => gSpd));
-            plugin.AttachDelegate("Ghost.Gear", new Func<string>(() => gGear));
-            plugin.AttachDelegate("Ghost.Thr", new Func<string>(() => gThr));
-            plugin.AttachDelegate("Ghost.Brk", new Func<string>(() => gBrk));
-            plugin.AttachDelegate("Ghost.Str", new Func<string>(() => gStr));
-            plugin.AttachDelegate("Ghost.LiveSpd", new Func<string>(() => lSpd));
-            plugin.AttachDelegate("Ghost.LiveGear", new Func<string>(() => lGear));
-            plugin.AttachDelegate("Ghost.LiveThr", new Func<string>(() => lThr));
-            plugin.AttachDelegate("Ghost.LiveBrk", new Func<string>(() => lBrk));
-            plugin.AttachDelegate("Ghost.LiveStr", new Func<string>(() => lStr));
-            plugin.AttachDelegate("Ghost.VDiff", new Func<string>(() => vDiff));
-            plugin.AttachDelegate("Ghost.SpdMax", new Func<string>(() => spdMax));
+            plugin.AttachDelegate("Ghost.On", () => ghostOn);
+            plugin.AttachDelegate("Ghost.Src", () => src);
+            plugin.AttachDelegate("Ghost.RefLap", () => refLap);
+            plugin.AttachDelegate("Ghost.Delta", () => deltaTxt);
+            plugin.AttachDelegate("Ghost.DeltaMs", () => deltaMs);
+            plugin.AttachDelegate("Ghost.Spd", () => gSpd);
+            plugin.AttachDelegate("Ghost.Gear", () => gGear);
+            plugin.AttachDelegate("Ghost.Thr", () => gThr);
+            plugin.AttachDelegate("Ghost.Brk", () => gBrk);
+            plugin.AttachDelegate("Ghost.Str", () => gStr);
+            plugin.AttachDelegate("Ghost.LiveSpd", () => lSpd);
+            plugin.AttachDelegate("Ghost.LiveGear", () => lGear);
+            plugin.AttachDelegate("Ghost.LiveThr", () => lThr);
+            plugin.AttachDelegate("Ghost.LiveBrk", () => lBrk);
+            plugin.AttachDelegate("Ghost.LiveStr", () => lStr);
+            plugin.AttachDelegate("Ghost.VDiff", () => vDiff);
+            plugin.AttachDelegate("Ghost.SpdMax", () => spdMax);
             // Fensterwerte als Einzel-Properties (WS/WT/WB 0..37, LS/LT/LB 0..11).
             for (int wi = 0; wi < WIN_N; wi++)
             {
                 int k = wi;
-                plugin.AttachDelegate("Ghost.WS" + k, new Func<double>(() => winSpd[k]));
-                plugin.AttachDelegate("Ghost.WT" + k, new Func<double>(() => winThr[k]));
-                plugin.AttachDelegate("Ghost.WB" + k, new Func<double>(() => winBrk[k]));
+                plugin.AttachDelegate("Ghost.WS" + k, () => winSpd[k]);
+                plugin.AttachDelegate("Ghost.WT" + k, () => winThr[k]);
+                plugin.AttachDelegate("Ghost.WB" + k, () => winBrk[k]);
             }
             for (int li = 0; li < LIVE_N; li++)
             {
                 int k = li;
-                plugin.AttachDelegate("Ghost.LS" + k, new Func<double>(() => livSpd[k]));
-                plugin.AttachDelegate("Ghost.LT" + k, new Func<double>(() => livThr[k]));
-                plugin.AttachDelegate("Ghost.LB" + k, new Func<double>(() => livBrk[k]));
+                plugin.AttachDelegate("Ghost.LS" + k, () => livSpd[k]);
+                plugin.AttachDelegate("Ghost.LT" + k, () => livThr[k]);
+                plugin.AttachDelegate("Ghost.LB" + k, () => livBrk[k]);
             }
             // The stream is read on its own background thread so blocking reads never stall
             // DataUpdate, and it does not keep the process alive.
@@ -120,7 +120,7 @@ namespace Ixnenex.Plugin.Modules
                             if (!line.StartsWith("data: {", StringComparison.Ordinal)) continue;
                             // Substring(6) removes the "data: " prefix; a bad event is dropped
                             // without ending the stream.
-                            try { OnT(JObject.Parse(line.Substring(6))); }
+                            try { OnTelemetry(JObject.Parse(line.Substring(6))); }
                             catch { }
                         }
                     }
@@ -196,7 +196,7 @@ namespace Ixnenex.Plugin.Modules
         }
 
         // ----------------------------------------------------------- Telemetrie
-        private void OnT(JObject t)
+        private void OnTelemetry(JObject t)
         {
             MaybeReloadFiles();
             string key = RefKeyOf(t);
@@ -244,42 +244,42 @@ namespace Ixnenex.Plugin.Modules
             mx = Math.Max(80.0, Math.Ceiling(mx / 50.0) * 50.0);
 
             // Referenzfenster: 4.5 % zurueck bis 10.5 % voraus (15 %), auf das Fensterraster gequantelt.
-            double[] wS = new double[38], wT = new double[38], wB = new double[38];
-            double[] lS = new double[12], lT = new double[12], lB = new double[12];
-            const double RANGE = 0.15, STEP = RANGE / 38;
+            double[] wS = new double[WIN_N], wT = new double[WIN_N], wB = new double[WIN_N];
+            double[] lS = new double[LIVE_N], lT = new double[LIVE_N], lB = new double[LIVE_N];
+            const double RANGE = BACK + AHEAD, STEP = RANGE / WIN_N;
             // The window start snaps to the slot grid so bars do not jitter between events as the
             // car moves.
             double fBase = Math.Floor((f - BACK) / STEP) * STEP;
-            for (int j = 0; j < 38; j++)
+            for (int j = 0; j < WIN_N; j++)
             {
-                double fj = fBase + (j + 0.5) * RANGE / 38;
+                double fj = fBase + (j + 0.5) * RANGE / WIN_N;
                 wS[j] = Math.Round(RefAt(rSpd, fj) / mx * 100, 1);
                 wT[j] = Math.Round(RefAt(rThr, fj) * 100, 1);
                 wB[j] = Math.Round(RefAt(rBrk, fj) * 100, 1);
             }
             double scale = BACK / RANGE;
-            for (int j = 0; j < 12; j++)
+            for (int j = 0; j < LIVE_N; j++)
             {
                 // The live window spans only the 4.5 % behind the car, with 12 slots over that
                 // stretch.
-                double fj = fBase + (j + 0.5) * (RANGE * scale) / 12;
+                double fj = fBase + (j + 0.5) * (RANGE * scale) / LIVE_N;
                 // Slots past the car are held at the current position since nothing has been
                 // driven there yet.
                 if (fj > f) fj = f; // nicht ueber die aktuelle Position hinaus
                 int ri = (int)(((fj % 1.0) + 1.0) % 1.0 * REC_N) % REC_N;
-                int src = -1;
+                int recSrc = -1;
                 // Searches up to three slots either side, nearest first, forward before backward
                 // at equal distance; beyond that the slot shows zero.
-                for (int k = 0; k <= 3 && src < 0; k++) // kleine Luecken im Raster aus Nachbarslots fuellen
+                for (int k = 0; k <= 3 && recSrc < 0; k++) // kleine Luecken im Raster aus Nachbarslots fuellen
                 {
-                    if (recHas[(ri + k) % REC_N]) src = (ri + k) % REC_N;
-                    else if (recHas[((ri - k) % REC_N + REC_N) % REC_N]) src = ((ri - k) % REC_N + REC_N) % REC_N;
+                    if (recHas[(ri + k) % REC_N]) recSrc = (ri + k) % REC_N;
+                    else if (recHas[((ri - k) % REC_N + REC_N) % REC_N]) recSrc = ((ri - k) % REC_N + REC_N) % REC_N;
                 }
-                if (src >= 0)
+                if (recSrc >= 0)
                 {
-                    lS[j] = Math.Round(recSpd[src] / mx * 100, 1);
-                    lT[j] = Math.Round(recThr[src] * 100, 1);
-                    lB[j] = Math.Round(recBrk[src] * 100, 1);
+                    lS[j] = Math.Round(recSpd[recSrc] / mx * 100, 1);
+                    lT[j] = Math.Round(recThr[recSrc] * 100, 1);
+                    lB[j] = Math.Round(recBrk[recSrc] * 100, 1);
                 }
                 else { lS[j] = 0; lT[j] = 0; lB[j] = 0; }
             }
@@ -307,10 +307,10 @@ namespace Ixnenex.Plugin.Modules
             }
             else { deltaMs = double.NaN; deltaTxt = ""; }
 
-            string src2 = refRun.Value<string>("src") ?? "own";
+            string refSrc = refRun.Value<string>("src") ?? "own";
             string driver = refRun.Value<string>("driver") ?? "";
-            src = src2 == "g61" ? ("G61 " + driver).Trim()
-                 : src2 == "spec" ? ("SPION " + driver).Trim()
+            src = refSrc == "g61" ? ("G61 " + driver).Trim()
+                 : refSrc == "spec" ? ("SPION " + driver).Trim()
                  : "EIGENE REF";
             double lt = refRun.Value<double?>("t") ?? 0;
             refLap = lt > 0 ? FmtLap(lt) : "";
@@ -327,8 +327,8 @@ namespace Ixnenex.Plugin.Modules
             deltaMs = double.NaN;
             gSpd = ""; gGear = ""; gThr = ""; gBrk = ""; gStr = "";
             vDiff = ""; spdMax = "";
-            winSpd = new double[38]; winThr = new double[38]; winBrk = new double[38];
-            livSpd = new double[12]; livThr = new double[12]; livBrk = new double[12];
+            winSpd = new double[WIN_N]; winThr = new double[WIN_N]; winBrk = new double[WIN_N];
+            livSpd = new double[LIVE_N]; livThr = new double[LIVE_N]; livBrk = new double[LIVE_N];
         }
         internal static double RefAt(JArray arr, double f)
         {
