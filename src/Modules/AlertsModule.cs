@@ -47,12 +47,12 @@ namespace Ixnenex.Plugin.Modules
             double tc = data.NewData.TCLevel, abs = data.NewData.ABSLevel, bb = data.NewData.BrakeBias;
             double tc2 = ReadChain(Tc2Chain), tcs = ReadChain(TcsChain), map = ReadChain(MapChain);
             // While paused the warmup is held open, so values that are handed back on unpause do not alert.
-            double paused = ToD(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GamePaused"));
+            double paused = ToDouble(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GamePaused"));
             // Each paused tick pushes the end out to 2 s from now, so the warmup stays open for at
             // least 2 s after unpause.
             if (paused > 0) warmupUntilUtc = Max(warmupUntilUtc, DateTime.UtcNow.AddSeconds(2));
             // A change of the F1 driver status after the first reading holds the warmup open for 8 s, so the stored-state reset it brings does not alert.
-            double drvSt = ToD(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerLapData.m_driverStatus"));
+            double drvSt = ToDouble(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerLapData.m_driverStatus"));
             if (!double.IsNaN(drvSt) && drvSt != lastDrvSt)
             {
                 // The first reading only sets the baseline; only later changes hold the warmup
@@ -92,7 +92,7 @@ namespace Ixnenex.Plugin.Modules
                 else if (Changed(tc2, lastTc2)) Fire($"TC2 {tc2:0}");
                 else if (Changed(tcs, lastTcs)) Fire($"TCS {tcs:0}");
                 else if (abs != lastAbs && !f1) Fire($"ABS {abs + IrDialOffset(data, abs, ref absDialOff, AbsSettingLeafs):0}");
-                else if (System.Math.Abs(bb - lastBb) > 0.01 && bb > 0) Fire($"BB {bb:0.0}");
+                else if (Math.Abs(bb - lastBb) > 0.01 && bb > 0) Fire($"BB {bb:0.0}");
                 else if (Changed(map, lastMap)) Fire($"MAP {map:0}");
                 else
                 {
@@ -133,7 +133,7 @@ namespace Ixnenex.Plugin.Modules
             if (ewSrc == null) { lastEngWarn = -1; }
             else
             {
-                double ew = ToD(ewSrc);
+                double ew = ToDouble(ewSrc);
                 if (!double.IsNaN(ew))
                 {
                     int e = (int)ew & (OilPressBit | OilTempBit | WaterTempBit | FuelPressBit);
@@ -157,11 +157,11 @@ namespace Ixnenex.Plugin.Modules
         private double ReadWiper(out int src)
         {
             object o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Graphics.WiperLV");
-            if (o != null) { src = 0; return ToD(o); }
+            if (o != null) { src = 0; return ToDouble(o); }
             o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Graphics.instrumentation.wiper_level");
-            if (o != null) { src = 0; return ToD(o); }
+            if (o != null) { src = 0; return ToDouble(o); }
             o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerNativeTelemetry.mWiperState");
-            if (o != null) { src = 1; return ToD(o); }
+            if (o != null) { src = 1; return ToDouble(o); }
             src = -1; return double.NaN;
         }
 
@@ -179,7 +179,7 @@ namespace Ixnenex.Plugin.Modules
             object o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Graphics.RainLights")
                 ?? plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Graphics.instrumentation.rain_lights");
             if (o == null) return double.NaN;
-            double v = ToD(o);
+            double v = ToDouble(o);
             if (!double.IsNaN(v)) return v > 0 ? 1 : 0;
             // Non-numeric values that are not a true bool read as off.
             return o is bool on && on ? 1 : 0;
@@ -204,20 +204,20 @@ namespace Ixnenex.Plugin.Modules
         private double ReadErs(out int src)
         {
             object o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Telemetry.dcMGUKDeployMode");
-            if (o != null) { src = 0; return ToD(o); }
+            if (o != null) { src = 0; return ToDouble(o); }
             o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.PlayerCarStatusData.m_ersDeployMode");
-            if (o != null) { src = 1; return ToD(o); }
+            if (o != null) { src = 1; return ToDouble(o); }
             o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.mErsDeploymentMode");
             // This source only counts when the value is at least 1, so a reading of 0 falls
             // through to the next source.
-            if (o != null && ToD(o) >= 1) { src = 2; return ToD(o); }
+            if (o != null && ToDouble(o) >= 1) { src = 2; return ToDouble(o); }
             if (string.Equals(plugin.PluginManager.GetPropertyValue("DataCorePlugin.CurrentGame") as string, "AssettoCorsa"))
             {
                 o = plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Physics.ErsPowerLevel");
-                double kers = ToD(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Physics.KersCharge"));
+                double kers = ToDouble(plugin.PluginManager.GetPropertyValue("DataCorePlugin.GameRawData.Physics.KersCharge"));
                 // ErsPowerLevel is used only when it is positive or there is KERS charge, so a car
                 // without the system does not report a mode.
-                if (o != null && (ToD(o) > 0 || (!double.IsNaN(kers) && kers > 0))) { src = 3; return ToD(o); }
+                if (o != null && (ToDouble(o) > 0 || (!double.IsNaN(kers) && kers > 0))) { src = 3; return ToDouble(o); }
             }
             src = -1; return double.NaN;
         }
@@ -226,10 +226,9 @@ namespace Ixnenex.Plugin.Modules
         private int lastEngWarn = -1;
 
         /// <summary>
-        /// One slot per entry of DialChains; the array must be resized if that table changes
-        /// length.
+        /// One slot per entry of DialChains.
         /// </summary>
-        private readonly double[] lastDial = new double[11];
+        private readonly double[] lastDial = new double[DialChains.Length];
         private double lastErs = double.NaN;
         private int lastErsSrc = -1;
         private double lastWiper = double.NaN;
@@ -309,7 +308,7 @@ namespace Ixnenex.Plugin.Modules
 
         private string dialOffCar;
 
-        private static double ToD(object v)
+        private static double ToDouble(object v)
         {
             if (v == null) return double.NaN;
             try { return Convert.ToDouble(v, CultureInfo.InvariantCulture); }
@@ -344,7 +343,7 @@ namespace Ixnenex.Plugin.Modules
             text = t;
             // The shown time never drops below MinAlertDurationMs, even if the setting is smaller
             // or zero.
-            untilUtc = DateTime.UtcNow.AddMilliseconds(System.Math.Max(MinAlertDurationMs, plugin.Settings.AlertDurationMs));
+            untilUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(MinAlertDurationMs, plugin.Settings.AlertDurationMs));
         }
     }
 }
