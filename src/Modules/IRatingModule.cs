@@ -109,7 +109,7 @@ namespace Ixnenex.Plugin.Modules
             {
                 // After sorting, index 0 is the leader, so n − 1 − ownIdx is the number of rated
                 // cars currently behind the player.
-                fields.Sort((a, b2) => a.pos.CompareTo(b2.pos));
+                fields.Sort((a, b) => a.pos.CompareTo(b.pos));
                 int n = fields.Count;
                 var p = new double[n];
                 int ownIdx = -1;
@@ -121,17 +121,17 @@ namespace Ixnenex.Plugin.Modules
 
                 if (ownIdx >= 0)
                 {
-                    double peak = 0, pOwn = p[ownIdx];
+                    double expectedWins = 0, pOwn = p[ownIdx];
                     for (int a = 0; a < n; a++)
                     {
                         if (a == ownIdx) continue;
                         // Pairwise probability that the player beats car a; with equal ratings it
                         // is exactly 0.5.
-                        peak += (1 - pOwn) * p[a] / ((1 - pOwn) * p[a] + (1 - p[a]) * pOwn);
+                        expectedWins += (1 - pOwn) * p[a] / ((1 - pOwn) * p[a] + (1 - p[a]) * pOwn);
                     }
                     // Example: 3 equal cars with the player in P1 give (3 − 1 − 0 − 1.0) × 200 / 3
                     // ≈ +67.
-                    double d = ((n - 1 - ownIdx - peak) * 200.0) / n;
+                    double d = ((n - 1 - ownIdx - expectedWins) * 200.0) / n;
                     delta = (d >= 0 ? "+" : "-") + Math.Abs(Math.Round(d)).ToString(CultureInfo.InvariantCulture);
                 }
                 else delta = "";
