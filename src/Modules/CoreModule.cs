@@ -89,7 +89,6 @@ namespace Ixnenex.Plugin.Modules
         // derivations) are saved there.
         internal static CoreModule Instance { get; private set; }
         private bool uiTilesChangedNoCar;
-        private const string GD = "DataCorePlugin.GameData.";
         private const string IR = "DataCorePlugin.GameRawData.Telemetry.";
         private const string F1S = "DataCorePlugin.GameRawData.PlayerCarStatusData.";
         private string capGame;

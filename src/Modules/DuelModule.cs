@@ -37,7 +37,7 @@ namespace Ixnenex.Plugin.Modules
                         // indices instead of all reading the final loop values.
                         int cc = cl, ss = s, ff = f;
                         plugin.AttachDelegate("Duel." + clsN[cl] + "." + sideN[s] + "." + fldN[f],
-                            new Func<string>(() => cells[cc][ss][ff]));
+                            () => cells[cc][ss][ff]);
                     }
         }
 
@@ -85,8 +85,7 @@ namespace Ixnenex.Plugin.Modules
             // The rating is turned into text and parsed back so any numeric or string form is
             // accepted; zero or unparsable shows empty.
             string iro = Convert.ToString(o.IRacing_IRating, CultureInfo.InvariantCulture);
-            int ir;
-            a[5] = int.TryParse(iro, out ir) && ir > 0 ? ir.ToString(CultureInfo.InvariantCulture) : "";
+            a[5] = int.TryParse(iro, out int ir) && ir > 0 ? ir.ToString(CultureInfo.InvariantCulture) : "";
         }
 
         private static string FmtGap(double? gap)
@@ -101,7 +100,7 @@ namespace Ixnenex.Plugin.Modules
 
         private static string FmtLap(TimeSpan? t)
         {
-            double secs = t != null ? t.GetValueOrDefault().TotalSeconds : 0.0;
+            double secs = t?.TotalSeconds ?? 0.0;
             // Zero, negative or NaN lap times show "--".
             if (!(secs > 0)) return "--";
             return LapHistoryModule.FmtLap(secs);

@@ -32,15 +32,15 @@ namespace Ixnenex.Plugin.Modules
         {
             this.plugin = plugin;
             plugin.AttachDelegate("Energy.VirtualPct",
-                new Func<object>(() => double.IsNaN(curVe) ? (object)null : curVe * 100.0));
+                () => double.IsNaN(curVe) ? (object)null : curVe * 100.0);
             plugin.AttachDelegate("Energy.BattPct",
-                new Func<object>(() => double.IsNaN(curSoc) ? (object)null : curSoc));
+                () => double.IsNaN(curSoc) ? (object)null : curSoc);
             plugin.AttachDelegate("Energy.PerLapPct",
-                new Func<object>(() => double.IsNaN(avg) ? (object)null : avg * 100.0));
+                () => double.IsNaN(avg) ? (object)null : avg * 100.0);
             plugin.AttachDelegate("Energy.LastLapPct",
-                new Func<object>(() => double.IsNaN(lastLapUsage) ? (object)null : lastLapUsage * 100.0));
+                () => double.IsNaN(lastLapUsage) ? (object)null : lastLapUsage * 100.0);
             plugin.AttachDelegate("Energy.RemainingLaps",
-                new Func<object>(() => (!double.IsNaN(avg) && avg > 0 && !double.IsNaN(curVe)) ? (object)(curVe / avg) : null));
+                () => (!double.IsNaN(avg) && avg > 0 && !double.IsNaN(curVe)) ? (object)(curVe / avg) : null);
         }
 
         public void DataUpdate(ref GameData data)

@@ -224,8 +224,7 @@ namespace Ixnenex.Plugin.Modules
 
         private void TryCapture(ref GameData data)
         {
-            TimeSpan ltTs = data.NewData.LastLapTime;
-            double tS = ltTs.TotalSeconds;
+            double tS = data.NewData.LastLapTime.TotalSeconds;
             // Matching within 0.5 ms counts as the same lap time, so a repeated value does not
             // create a duplicate row.
             if (tS <= 0 || Math.Abs(tS - lastCapturedTimeS) < 0.0005)
